@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Management;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+namespace LandeTro
+{
+    internal sealed partial class MainForm : Form
+    {
+        private async Task InstallSelectedDriversAsync()
+        {
+            // Guards against a second install starting while the elevated helper is still running;
+            // the flag is always cleared in the finally block.
+            if (driverInstallBusy)
+            {
+                return;
+            }
+            List<DriverUpdateInfo> updates = new List<DriverUpdateInfo>();
+            foreach (ListViewItem item in driverList.Items)
+            {
+                if (item.Checked && item.Tag is DriverUpdateInfo) updates.Add((DriverUpdateInfo)item.Tag);
+            }
+            // An empty checked set returns silently with no dialog shown.
+            if (updates.Count == 0) return;
+            string names = string.Join("\r\n", updates.ConvertAll(u => "• " + u.Title).ToArray());
+            if (MessageBox.Show(this, "Installer ces pilotes officiels via Windows Update ?\r\n\r\n" + names + "\r\n\r\nWindows peut demander une autorisation ou un redémarrage. Répar’Boost ne redémarrera pas l’ordinateur automatiquement.", "Confirmer l’installation", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            // A single update whose EULA is not yet accepted stops the whole batch, before any
+            // busy flag is set or any button is disabled.
+            foreach (DriverUpdateInfo update in updates)
+            {
+                if (!update.EulaAccepted)
+                {
+                    MessageBox.Show(this, "Windows Update n’a pas encore reçu ton accord pour les conditions du fabricant de ce pilote. Ouvre les mises à jour facultatives de Windows pour les consulter :\r\n\r\n" + update.Title, "Conditions du pilote", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    OpenUri("ms-settings:windowsupdate-optionalupdates")
+                    ; return;
+                }
+            }
+            driverInstallBusy = true; driverSearchButton.Enabled = false; driverInstallButton.Enabled = false; driverSearchStatus.Text = "Téléchargement et installation via Windows Update…";
+            try
+            {
+                // Ids are joined with commas and passed as one quoted argument, so an id
+                // containing a quote or a comma would split or break the argument list.
+                string identifiers = string.Join(",", updates.ConvertAll(u => u.Id).ToArray());
+                // The elevated helper is this same executable started with a command-line switch;
+                // "runas" needs UseShellExecute set to true, and declining the elevation prompt
+                // surfaces as an exception caught below.
+                ProcessStartInfo startInfo = new ProcessStartInfo(); startInfo.FileName = Application.ExecutablePath; startInfo.Arguments = "--install-driver-updates \"" + identifiers + "\""; startInfo.Verb = "runas"; startInfo.UseShellExecute = true;
+                using (Process helper = Process.Start(startInfo))
+                {
+                    if (helper == null) throw new InvalidOperationException("Windows n’a pas démarré l’installation.");
+                    driverSearchStatus.Text = "Autorise l’installation Windows dans la boîte de dialogue de sécurité…";
+                    // WaitForExit takes milliseconds, so 2700000 is a 45-minute cap; a helper
+                    // still running after that is reported as exit code 999, which the next line
+                    // treats as a failure.
+                    int exitCode = await Task.Run(delegate { return helper.WaitForExit(2700000) ? helper.ExitCode : 999; });
+                    driverSearchStatus.Text = exitCode == 0 ? "Installation des pilotes terminée." : "Installation annulée ou interrompue."; Log(driverSearchStatus.Text);
+                }
+            }
+            catch (Exception ex) { driverSearchStatus.Text = "Installation interrompue : " + ex.Message; Log("Installation de pilotes interrompue : " + ex.Message); }
+            finally { driverInstallBusy = false; driverSearchButton.Enabled = true; UpdateDriverInstallButton(); }
+        }
+        /// <summary>
+        /// Async void handlers are acceptable here because each awaited method catches its own
+        /// exceptions and updates the status text.
+        /// </summary>
+        private async void DefenderRefreshClicked(object sender, EventArgs e)
+        {
+            await RefreshDefenderStatus();
+        }
+        private async void DefenderQuickScanClicked(object sender, EventArgs e)
+        {
+            await RunDefenderAction("Start-MpScan -ScanType QuickScan", "Analyse rapide");
+        }
+        private async void DefenderFullScanClicked(object sender, EventArgs e)
+        {
+            await RunDefenderAction("Start-MpScan -ScanType FullScan", "Analyse complète");
+        }
+        private async void DefenderSignatureUpdateClicked(object sender, EventArgs e)
+        {
+            await RunDefenderAction("Update-MpSignature", "Mise à jour des signatures");
+        }
+        private async Task RefreshDefenderStatus()
+        {
+            defenderStatus.Text = "Vérification de Microsoft Defender…";
+            try {
+                // PowerShell runs on a worker thread, and the await resumes on the UI thread,
+                // which is what makes the label updates here legal.
+                string status = await Task.Factory.StartNew<string>(delegate { return RunPowerShell("$s=Get-MpComputerStatus; 'Antivirus=' + $s.AntivirusEnabled + ';TempsReel=' + $s.RealTimeProtectionEnabled + ';Signatures=' + $s.AntivirusSignatureLastUpdated"); });
+                string cleaned = status;
+                // Both flags must read True (compared without regard to case) to report active
+                // protection; any other output, including an empty string, falls to the raw-status
+                // branch.
+                if (cleaned.IndexOf("Antivirus=True", StringComparison.OrdinalIgnoreCase) >= 0 && cleaned.IndexOf("TempsReel=True", StringComparison.OrdinalIgnoreCase) >= 0) defenderStatus.Text = "Microsoft Defender est actif ; protection en temps réel activée.\r\n" + cleaned.Trim();
+                else defenderStatus.Text = "État reçu : " + cleaned.Trim() + "\r\nSi un autre antivirus est installé, consulte Sécurité Windows.";
+                Log("État Defender vérifié.");
+            } catch (Exception ex) { defenderStatus.Text = "État indisponible : " + ex.Message + "\r\nOuvre Sécurité Windows pour vérifier la protection."; }
+        }
+        private async Task RunDefenderAction(string command, string description)
+        {
+            // Shares the busy flag with the performance page, so a Defender action and a
+            // measurement never overlap; a click while busy is ignored without any message.
+            if (busy) return;
+            if (MessageBox.Show(this, description + " via Microsoft Defender ?", "Confirmer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            busy = true;
+            try {
+                defenderStatus.Text = description + " en cours…";
+                // The trailing echo ensures there is output even when the cmdlet prints nothing;
+                // the empty-output fallback on line 90 still covers the case where nothing comes
+                // back.
+                string output = await Task.Factory.StartNew<string>(delegate { return RunPowerShell(command + "; 'Commande terminée.'"); });
+                string trimmed = output;
+                defenderStatus.Text = trimmed.Trim().Length == 0 ? description + " demandée à Defender." : trimmed.Trim();
+                Log(description + " demandée à Microsoft Defender.");
+                MessageBox.Show(this, description + " transmise à Microsoft Defender. Consulte Sécurité Windows pour suivre son avancement.", "Sécurité Windows", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            } catch (Exception ex) { defenderStatus.Text = "Action impossible : " + ex.Message; Log("Erreur Defender : " + ex.Message); }
+            finally { busy = false; }
+        }
+        private async Task RefreshPerformancePage()
+        {
+            // The busy flag is set before any await, so re-entry from the UI thread is blocked;
+            // the finally block re-enables both buttons even when the measurement throws.
+            if (busy) return;
+            busy = true;
+            diagnosticButton.Enabled = false;
+            boostCpuRamButton.Enabled = false;
+            perfAdvice.Text = "Mesure du processeur et des processus sur une seconde…";
+            if (!hasPerformanceReport && processListHint != null) { processListHint.Text = "La liste des applications se charge automatiquement…"; processListHint.Visible = true; processListHint.BringToFront(); }
+            try {
+                PerformanceReport report = await Task.Factory.StartNew<PerformanceReport>(delegate { return MeasurePerformance(); });
+                DisplayPerformanceReport(report);
+            } catch (Exception ex) { perfAdvice.Text = "Diagnostic incomplet : " + ex.Message; Log("Diagnostic performances indisponible : " + ex.Message); }
+            finally { busy = false; diagnosticButton.Enabled = true; boostCpuRamButton.Enabled = true; }
+        }
+    }
+}
