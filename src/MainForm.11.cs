@@ -37,9 +37,9 @@ namespace LandeTro
             try
             {
                 var probes = new Task<SpeedProbeResult>[3];
-                probes[0] = Task.Run<SpeedProbeResult>(RunFirstProbe);
-                probes[1] = Task.Run<SpeedProbeResult>(RunSecondProbe);
-                probes[2] = Task.Run<SpeedProbeResult>(RunThirdProbe);
+                probes[0] = Task.Run<SpeedProbeResult>(ProbeMicrosoft);
+                probes[1] = Task.Run<SpeedProbeResult>(ProbeGoogle);
+                probes[2] = Task.Run<SpeedProbeResult>(ProbeCloudflare);
                 SpeedProbeResult[] results = await Task.WhenAll(probes);
                 int successCount = 0; bool captivePortal = false;
                 var timings = new List<long>();
@@ -87,7 +87,7 @@ namespace LandeTro
             await CleanCaches();
         }
 
-        private async Task ScanCaches(bool allCategories)
+        private async Task ScanCaches(bool allCategories = false)
         {
             // busy is cleared only in finally, so the scan button is always enabled again after a
             // failure; the clean button keeps whatever state the scan gave it.

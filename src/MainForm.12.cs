@@ -185,7 +185,7 @@ namespace LandeTro {
         }
 
         private async void OnDriverInstallClick(object sender, EventArgs e) {
-            await InstallSelectedDriverUpdates();
+            await InstallSelectedDriversAsync();
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace LandeTro {
             driverSearchStatus.Text = "Interrogation du catalogue de pilotes Windows…";
             try {
                 try {
-                    List<DriverUpdateInfo> updates = await Task.Run(() => FindDriverUpdates());
+                    List<DriverUpdateInfo> updates = await Task.Run(() => QueryOnlineDriverUpdates());
                     foreach (DriverUpdateInfo update in updates) {
                         // Model falls back to Title and Manufacturer to Provider when blank, so no
                         // column is left empty by a missing field.

@@ -97,33 +97,6 @@ namespace LandeTro
             catch (Exception ex) { Log("Impossible d’ajouter ce jeu : " + ex.Message); }
         }
 
-        private async Task LaunchGameInBoostMode(string executable)
-        {
-            if (!File.Exists(executable)) { Log("Jeu introuvable."); return; }
-            // Throttles repeated clicks: a second launch within 3000 ms is ignored.
-            if (!CanUseButton("gameLaunch", 3000)) return;
-            SetOperationFeedback("gameLaunch", "Préparation du mode jeu…");
-            try
-            {
-                // Windows minimised by a previous launch are restored first, so the new pass
-                // starts from a clean list and never loses track of earlier handles.
-                RestoreGameWindows();
-                Log("Mode jeu : fermeture des applications lourdes…");
-                // BoostForGame runs on a pool thread so the UI stays responsive while heavy apps
-                // are closed. The game is started only after that step completes.
-                await Task.Factory.StartNew(() => BoostForGame());
-                Log("Mode jeu : réduction des autres fenêtres…");
-                var process = Process.Start(executable);
-                // Process.Start can return null when the shell reuses an existing process, so
-                // there would be no id to exclude from minimising.
-                if (process == null) { Log("Le jeu n’a pas pu être lancé."); return; }
-                MinimizeOtherApplicationWindows(process.Id, Path.GetFileNameWithoutExtension(executable));
-                Log("Achat net : Mode jeu prêt. Le jeu a été lancé avec empreinte d’arrière-plan réduite.");
-            }
-            catch (Exception ex) { Log("Mode jeu non terminé : " + ex.Message); }
-            finally { ReleaseButtonFeedback("gameLaunch"); }
-        }
-
         private void MinimizeOtherApplicationWindows(int gameProcessId, string gameProcessName)
         {
             minimizedGameWindows.Clear();
@@ -234,16 +207,16 @@ namespace LandeTro
             diagnosticButton = Action(p, "ACTUALISER", 2, 578, 200, 34);
             diagnosticButton.Click += async delegate { await RunPerformanceDiagnostic(); };
             boostCpuRamButton = Action(p, "ANALYSER + LIBÉRER", 213, 578, 200, 34, true);
-            boostCpuRamButton.Click += async delegate { await CleanCpuRamNow(); };
+            boostCpuRamButton.Click += async delegate { await OptimizeCpuRam(); };
             Button manager = Action(p, "Gestionnaire", 424, 578, 185, 34);
             manager.Click += delegate { OpenTaskManager(); };
             Button startup = Action(p, "Démarrage", 618, 578, 190, 34);
             startup.Click += delegate { OpenUri("ms-settings:startupapps"); };
 
             performanceLiveTimer.Interval = 1000;
-            // Ticks every second but refreshes only while the performance canvas, index 1, is
+            // Ticks every second but refreshes the gauges only while the performance page is
             // visible, so the gauges cost nothing on other pages.
-            performanceLiveTimer.Tick += async delegate { if (canvases[1].Visible) { await RunPerformanceDiagnostic(); } };
+            performanceLiveTimer.Tick += async delegate { if (pages["Performance"].Visible) { await RefreshLivePerformance(); } };
         }
 
         private void BuildSpeedtest(Panel p)
@@ -273,83 +246,6 @@ namespace LandeTro
 
             Panel info = Card(p, 2, 444, 810, 68);
             Label(info, "Ce test vérifie l’accès et le temps de réponse. Il ne mesure pas les débits descendant ou montant\net n’envoie aucun fichier personnel.", 12, 13, 782, 42, 9.5f, muted);
-        }
-
-        private async Task RunSpeedtest()
-        {
-            if (!CanUseButton("speedtest", 2500)) return;
-            try
-            {
-                networkStatus.Text = "Test en cours…"; networkLocalStatus.Text = "Réseau local : vérification…"; networkTestButton.Text = "EN COURS";
-                for (int i = 0; i < networkList.Items.Count; i++) { networkList.Items[i].SubItems[1].Text = "En attente"; networkList.Items[i].SubItems[2].Text = "—"; }
-                try
-                {
-                    // The first interface that is up and is neither loopback nor tunnel is shown.
-                    // Its name is for display only and does not prove that the interface reaches
-                    // the internet.
-                    NetworkInterface active = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up &&
-                        n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel);
-                    networkLocalStatus.Text = active == null ? "Réseau local : aucune interface active" : "Réseau local : " + active.Name;
-                }
-                catch { networkLocalStatus.Text = "Réseau local : état indisponible"; }
-
-                ProbeTask[] probes = new ProbeTask[]
-                {
-                    new ProbeTask("Microsoft · NCSI", "http://www.msftconnecttest.com/connecttest.txt", SpeedProbeKind.Microsoft),
-                    new ProbeTask("Google · HTTPS 204", "https://www.google.com/generate_204", SpeedProbeKind.Google),
-                    new ProbeTask("Cloudflare · HTTPS trace", "https://cloudflare.com/cdn-cgi/trace", SpeedProbeKind.Cloudflare)
-                };
-                List<Task<SpeedProbeResult>> tasks = new List<Task<SpeedProbeResult>>();
-                foreach (ProbeTask probe in probes)
-                {
-                    // A copy of the loop variable is taken for the lambda. Under C# 5 foreach
-                    // already gives a fresh variable per iteration, so this keeps the capture
-                    // explicit.
-                    ProbeTask captured = probe;
-                    tasks.Add(Task.Factory.StartNew(() => ProbeInternet(captured.Name, captured.Url, captured.Kind)));
-                }
-                SpeedProbeResult[] results = await Task.WhenAll(tasks);
-
-                int okCount = 0; int portalCount = 0; long total = 0; int timedCount = 0;
-                // Results come back from Task.WhenAll in the same order as the probes array. That
-                // array is built in the same order as the three rows added in BuildSpeedtest, so
-                // row i shows result i. Adding a probe means adding a row in the same position.
-                for (int i = 0; i < networkList.Items.Count && i < results.Length; i++)
-                {
-                    SpeedProbeResult result = results[i];
-                    networkList.Items[i].SubItems[1].Text = result.Detail;
-                    networkList.Items[i].SubItems[2].Text = result.ElapsedMilliseconds < 0 ? "—" : result.ElapsedMilliseconds + " ms";
-                    if (result.Success) okCount++;
-                    if (result.CaptivePortal) portalCount++;
-                    if (result.ElapsedMilliseconds >= 0) { total += result.ElapsedMilliseconds; timedCount++; }
-                }
-                // Success takes precedence: a single reachable service marks the connection as
-                // verified, even if another probe looked like a portal.
-                if (okCount > 0)
-                {
-                    networkStatus.Text = "Connexion vérifiée · " + okCount + "/" + results.Length + " services joignables"; networkStatus.ForeColor = green;
-                    // Integer average of the timed probes, for example 40 + 55 + 120 = 215 ms over
-                    // 3 gives 71 ms. The label says "moyenne" while the idle text set in
-                    // BuildSpeedtest says "médiane".
-                    long average = timedCount == 0 ? -1 : total / timedCount;
-                    networkTiming.Text = "Réponse moyenne : " + (average < 0 ? "—" : average + " ms");
-                    Log("Test de connectivité terminé : " + okCount + "/" + results.Length + " services confirmés.");
-                }
-                else if (portalCount > 0)
-                {
-                    networkStatus.Text = "Connexion interceptée"; networkStatus.ForeColor = Color.Orange;
-                    networkTiming.Text = "Vérifie ton réseau ou ta connexion à Internet";
-                    Log("Test de connectivité : réponse inattendue ou redirection possible.");
-                }
-                else
-                {
-                    networkStatus.Text = "Aucun service joignable"; networkStatus.ForeColor = Color.Orange;
-                    networkTiming.Text = "Aucun service joignable";
-                    Log("Test de connectivité : aucun service joignable.");
-                }
-            }
-            catch (Exception ex) { networkStatus.Text = "Test interrompu"; networkLocalStatus.Text = "Réseau local : non mesuré"; networkStatus.ForeColor = Color.Orange; networkTiming.Text = "Aucun service joignable"; Log("Test de connectivité interrompu : " + ex.Message); }
-            finally { networkTestButton.Text = "RELANCER LE TEST"; }
         }
 
         private SpeedProbeResult ProbeInternet(string name, string url, SpeedProbeKind kind)
@@ -490,72 +386,8 @@ namespace LandeTro
             Label(cleaningPanel, "Les données de site et l’historique restent sous ton contrôle.", 18, 451, 770, 24, 9.5f, muted);
             Label(cleaningPanel, "Vider la Corbeille supprime définitivement son contenu ; une seconde confirmation est demandée.", 18, 480, 770, 24, 9f, Color.Orange, true);
             scanButton.Click += async delegate { await ScanCaches(); };
-            cleanButton.Click += async delegate { await CleanSelected(); };
+            cleanButton.Click += async delegate { await CleanCaches(); };
             Label(p, "Toujours exclus : téléchargements, photos, vidéos, documents, Bureau, jeux et sauvegardes.", 4, 607, 790, 20, 8.5f, green);
-        }
-
-        private async Task ScanCaches(bool allCategories = false)
-        {
-            if (!CanUseButton("cacheScan", 2500)) return;
-            SetOperationFeedback("cacheScan", "Analyse en cours…");
-            Log("Analyse du nettoyage " + (allCategories ? "complet" : "sélectionné") + "…");
-            // In the default mode every list row is walked, and checkedFlags decides which rows
-            // are scanned. Names and flags are copied on the UI thread because the worker must not
-            // touch cleanList.
-            int requested = allCategories ? 0 : cleanList.Items.Count;
-            string[] selectedNames = cleanList.Items.Cast<object>().Select(item => item.ToString()).ToArray();
-            bool[] checkedFlags = allCategories ? null : selectedNames.Select((name, index) => cleanList.GetItemChecked(index)).ToArray();
-            CleanupAnalysis analysis = await Task.Factory.StartNew(() =>
-            {
-                List<CleanupTarget> targets = new List<CleanupTarget>();
-                long bytes = 0; long files = 0; long directories = 0; long protectedCandidates = 0;
-                string[] activeCategories = new string[requested]; long[] categoryBytes = new long[requested];
-                long[] categoryFiles = new long[requested]; bool[] categoryLockedFlags = new bool[requested];
-                for (int index = 0; index < requested; index++)
-                {
-                    activeCategories[index] = selectedNames[index];
-                    bool partial = false; bool locked = false; bool includeProtected = false;
-                    // Unchecked rows keep their plain name and zero totals.
-                    if (  checkedFlags[index])
-                    {
-                        foreach (ScanRoot root in BuildCategoryRoots(selectedNames[index], out includeProtected))
-                        {
-                            try { ScanCleanup(root.Path, root.AllowRootFiles, root.AllowRootDirectories, root.IsProtectedExclusion, targets, ref bytes, ref files, ref directories, ref partial, ref locked, ref protectedCandidates); }
-                            catch { partial = true; }
-                        }
-                        // bytes and files are running totals across categories, so each slot
-                        // stores the total reached so far rather than that category's own share.
-                        categoryBytes[index] = bytes; categoryFiles[index] = files; categoryLockedFlags[index] = locked;
-                        // Categories that build protected roots add their size to
-                        // protectedCandidates, so it is reported as excluded and those rows keep
-                        // their unsuffixed name.
-                        if (includeProtected) protectedCandidates += bytes;
-                        else if (bytes > 0 || files > 0 || directories > 0) activeCategories[index] = selectedNames[index] + (locked ? " · certains fichiers utilisés" : partial ? " · accès limité" : " · prêt");
-                        else { activeCategories[index] = selectedNames[index] + " · rien à supprimer"; categoryBytes[index] = 0; categoryFiles[index] = 0; categoryLockedFlags[index] = false; }
-                    }
-                }
-                return new CleanupAnalysis(targets, bytes, files, directories, protectedCandidates, activeCategories, categoryBytes, categoryFiles, categoryLockedFlags, allCategories);
-            });
-            // Row texts are replaced with the status-suffixed names. Rescanning reuses these texts
-            // as names, so the suffixes pass back into BuildCategoryRoots.
-            for (int index = 0; index < analysis.Categories.Length; index++) cleanList.Items[index] = analysis.Categories[index];
-            cleanupTargets = analysis.Targets; candidateBytes = analysis.Bytes; candidateFiles = analysis.Files; candidateDirectories = analysis.Directories;
-            if (allCategories && (analysis.Bytes > 0 || analysis.Directories > 0)) Log("Passe infaillible terminée : arrêt atteint, base en écriture, espace libérable recalculé et Corbeille vidée si sélectionnée.");
-            // The Clean button is enabled only when the scan produced targets, so cleaning always
-            // works from the latest analysis stored in cleanupTargets.
-            if (analysis.Targets.Count == 0)
-            {
-                cleanButton.Enabled = false; cleanState.Text = analysis.ProtectedCandidates > 0
-                    ? "Aucun élément vraiment supprimable ; " + FormatBytes(analysis.ProtectedCandidates) + " de données sensibles exclues"
-                    : "Aucun élément supprimable trouvé ; rien n’a été supprimé";
-                cleanState.ForeColor = green; Log("Analyse du nettoyage terminée : aucun élément supprimable trouvé. Rien n’a été supprimé.");
-            }
-            else
-            {
-                cleanButton.Enabled = true; cleanState.Text = FormatBytes(analysis.Bytes) + " prêts à libérer · " + analysis.Files + " fichiers · " + analysis.Directories + " dossiers";
-                cleanState.ForeColor = green; Log("Analyse du nettoyage prête : " + FormatBytes(analysis.Bytes) + " prêts à libérer, " + analysis.Files + " fichiers et " + analysis.Directories + " dossiers. Aucun document, image ou jeu n’est inclus.");
-            }
-            ReleaseButtonFeedback("cacheScan");
         }
 
         private static RecycleBinSummary QueryRecycleBin()

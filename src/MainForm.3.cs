@@ -281,162 +281,6 @@ namespace LandeTro
         }
 
         /// <summary>
-        /// Runs the cleanup in stages, each able to stop before anything is deleted: selection,
-        /// first warning, scan, safety re-check, size confirmation, then the detailed run window.
-        /// </summary>
-        private async Task CleanCaches()
-        {
-            bool[] selected = new bool[cleanupCategories.Count];
-            bool anySelected = false;
-
-            for (int categoryIndex = 0; categoryIndex < cleanupCategories.Count; categoryIndex++)
-            {
-                selected[categoryIndex] = cleanupCategories[categoryIndex].Check.Checked;
-                anySelected = anySelected || selected[categoryIndex];
-            }
-
-            if (!anySelected)
-            {
-                MessageBox.Show(this, "Sélectionne au moins une passe de nettoyage avant de continuer.", "Répar’Boost", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-
-            string confirmation =
-                "Cette sélection peut supprimer des caches, des miniatures obsolètes et des diagnostics Windows anciens. Les fichiers d’installation, bureaux, documents, images, applications exécutables et données personnelles ne sont pas ciblés.\r\n\r\n" +
-                "Le détail passe par passe sera affiché ensuite, pour chaque fichier du rapport. Continuer ?";
-            if (MessageBox.Show(this, confirmation, "Confirmer le nettoyage", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK)
-            {
-                return;
-            }
-
-            const double gigabyte = 1024.0 * 1024.0 * 1024.0;
-            cleanBtn.Enabled = false;
-            cleanProgress.Value = 3;
-            cleanStatus.Text = "Recherche des fichiers obsolètes…";
-
-            // The scan runs off the UI thread; selected is copied from the check boxes beforehand
-            // because controls must not be read from the worker.
-            List<CacheFile> files = await Task.Run(() => FindCacheFiles(selected));
-            if (files.Count == 0)
-            {
-                cleanBtn.Enabled = true;
-                cleanProgress.Value = 0;
-                cleanStatus.Text = "Aucun cache supprimable pour cette sélection.";
-                AppendCleanupLog("Recherche terminée : aucun fichier obsolète trouvé pour cette sélection.");
-                Log("Aucun cache à supprimer.");
-                return;
-            }
-
-            List<CacheFile> deletableFiles = new List<CacheFile>();
-            int rejectedFiles = 0;
-            foreach (CacheFile item in files)
-            {
-                if (IsSafeCleanupTarget(item)) deletableFiles.Add(item);
-                else rejectedFiles++;
-            }
-            files = deletableFiles;
-
-            if (files.Count == 0)
-            {
-                cleanBtn.Enabled = true;
-                cleanProgress.Value = 0;
-                cleanStatus.Text = "Aucun fichier sûr à supprimer pour cette sélection.";
-                AppendCleanupLog("Aucun fichier n’a passé les contrôles stricts d’extension, d’âge, de dossier et de lien symbolique.");
-                Log("Aucun cache à supprimer après les contrôles de sécurité.");
-                return;
-            }
-
-            long totalBytes = 0;
-            // Example: 1 610 612 736 bytes shows as about 1.50 Go, since gigabyte here is 1024³.
-            foreach (CacheFile item in files) totalBytes += item.Length;
-
-            DialogResult result = MessageBox.Show(this,
-                "Fichiers sûrs candidats : " + files.Count + "\r\nTaille cumulée : " + totalBytes.ToString("N0") + " octets (environ " + (totalBytes / gigabyte).ToString("0.00") + " Go).\r\nFichiers rejetés par les contrôles de sécurité : " + rejectedFiles + ".\r\n\r\nAfficher les passes dans le détail ? Oui pour continuer avec l’affichage, Non pour retourner sans modifier les fichiers.",
-                "Confirmer le nettoyage détaillé",
-                MessageBoxButtons.YesNo,
-                MessageBoxIcon.Question);
-            if (result != DialogResult.Yes)
-            {
-                cleanBtn.Enabled = true;
-                cleanProgress.Value = 0;
-                cleanStatus.Text = "Nettoyage interrompu avant suppression.";
-                AppendCleanupLog("Aucun fichier supprimé : l’affichage des passes a été refusé.");
-                return;
-            }
-
-            cleanStatus.Text = "Lancement de l’affichage détaillé des passes…";
-            string details = "Fichiers sûrs candidats : " + files.Count + Environment.NewLine;
-            details += "Taille cumulée : " + totalBytes.ToString("N0") + " octets (environ " + (totalBytes / gigabyte).ToString("0.00") + " Go)." + Environment.NewLine;
-            details += "Fichiers rejetés par les contrôles de sécurité : " + rejectedFiles + "." + Environment.NewLine;
-
-            // The preview lists at most 18 files; the rest are only counted.
-            foreach (CacheFile item in files.GetRange(0, Math.Min(18, files.Count)))
-            {
-                details += "· " + item.Category + " — " + item.Path + Environment.NewLine;
-            }
-
-            if (files.Count > 18)
-            {
-                details += "… et " + (files.Count - 18).ToString("N0") + " autre(s) fichier(s) dans les mêmes passes." + Environment.NewLine;
-            }
-
-            details += Environment.NewLine + "Les fichiers verrouillés par une application seront simplement ignorés." + Environment.NewLine;
-            details += "Le déroulement passe par passe s’affiche dans la fenêtre du nettoyage ; vous pouvez l’arrêter à tout moment.";
-
-            DateTime runStartedAt = DateTime.Now;
-            Stopwatch runStopwatch = Stopwatch.StartNew();
-            CleanupActivityWindow runWindow = new CleanupActivityWindow(this, "Nettoyage en cours · Répar’Boost", details, false);
-            CancellationTokenSource runCancellation = runWindow.CreateCancellationSource();
-            runWindow.Show(this);
-            cleanProgress.Style = ProgressBarStyle.Marquee;
-            cleanProgress.MarqueeAnimationSpeed = 30;
-
-            HashSet<string> passHeadingsLogged = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            // Progress callbacks run on the UI thread. An event carrying a PassName opens or
-            // updates a pass, one without it and not finished reports a deleted file.
-            Progress<CleanupEvent> passFeature = new Progress<CleanupEvent>(eventItem =>
-            {
-                if (!string.IsNullOrWhiteSpace(eventItem.PassName))
-                {
-                    string heading = "Passe " + eventItem.Pass + " · " + eventItem.PassName;
-                    if (heading != runWindow.CurrentPassName)
-                    {
-                        // When the pass changes, the previous pass's last summary is logged before
-                        // the window switches over.
-                        if (!string.IsNullOrWhiteSpace(runWindow.CurrentPassName) && !string.IsNullOrWhiteSpace(runWindow.CurrentPassSummary))
-                        {
-                            AppendCleanupLog(runWindow.CurrentPassName + ". " + runWindow.CurrentPassSummary);
-                        }
-                        runWindow.StartPass(eventItem.Pass, eventItem.PassName, eventItem.Summary);
-                    }
-                    else
-                    {
-                        runWindow.CurrentPassSummary = eventItem.Summary;
-                    }
-                    // Each pass heading is written to the log only once per run, matched by
-                    // PassName ignoring case.
-                    if (!passHeadingsLogged.Contains(eventItem.PassName))
-                    {
-                        passHeadingsLogged.Add(eventItem.PassName);
-                        AppendCleanupLog(heading + " : " + eventItem.Summary);
-                    }
-                }
-                else if (!eventItem.Finished)
-                {
-                    runWindow.ReportDeleted(eventItem.LastPath);
-                }
-            });
-
-            // The worker is stored on the window before awaiting so the window can track it while
-            // the run is cancellable.
-            Task performRun = CleanCaches(files, selected.Length, runStartedAt, runStopwatch, runWindow, passFeature, runCancellation.Token);
-            runWindow.Worker = performRun;
-            await performRun;
-            runWindow.Finished = true;
-            runWindow.CloseForm();
-        }
-
-        /// <summary>
         /// Re-validates a scanned file just before deletion, independently of the scan, so a file
         /// must again match its category root, age, prefix, extension and protected-extension
         /// rules; any missing piece (null item, blank path or root, unknown category) rejects it.
@@ -513,6 +357,24 @@ namespace LandeTro
             }
             if (category.AllowedExtensions != null && !category.AllowedExtensions.Contains(extension)) return false;
             return true;
+        }
+
+        /// <summary>
+        /// Deletes one scanned file only when it still passes IsSafeCleanupTarget; a locked,
+        /// vanished or refused file gives false.
+        /// </summary>
+        private bool DeleteCacheFile(CacheFile file)
+        {
+            try
+            {
+                if (!IsSafeCleanupTarget(file)) return false;
+                File.Delete(file.Path);
+                return !File.Exists(file.Path);
+            }
+            catch
+            {
+                return false;
+            }
         }
 
         private void BuildRepairs(Panel p)
@@ -747,92 +609,6 @@ namespace LandeTro
                 systemRepairStatus.Text = "État de la réparation indisponible.";
                 AppendSystemRepairLog("Erreur de suivi : " + error.Message);
             }
-        }
-
-        /// <summary>
-        /// Gathers quick measurements in process, then hands the Windows checks to an elevated
-        /// process; the button stays disabled until CheckSystemIntegrityProcess sees that process
-        /// exit.
-        /// </summary>
-        private async Task RunFullCheckup()
-        {
-            if (busy) return;
-            if (systemCheckRunning || systemRepairRunning)
-            {
-                MessageBox.Show(this, "Une opération système est déjà en cours. Attends sa fin avant de relancer un check-up.", "Répar’Boost", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-
-            fullCheckupButton.Enabled = false;
-            fullCheckupLog.Clear();
-            fullCheckupLogLength = 0;
-            fullCheckupProgress.Style = ProgressBarStyle.Marquee;
-            fullCheckupProgress.MarqueeAnimationSpeed = 25;
-            AppendCheckupLog("Préparation du bilan complet…");
-
-            string report = "Date : " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "\r\n\r\n";
-            string diskNote;
-            try
-            {
-                CpuRamSnapshot metrics = await Task.Run(() => ReadCpuRamSnapshot());
-                foreach (string line in metrics.ToReportLines())
-                {
-                    report += "- " + line + "\r\n";
-                    AppendCheckupLog("· " + line);
-                    // Short delays only pace the lines shown in the log.
-                    await Task.Delay(100);
-                }
-                diskNote = metrics.DiskNote;
-            }
-            catch
-            {
-                string fallback = "CPU, RAM et disque — mesures indisponibles pour le moment.";
-                report += "- " + fallback + "\r\n";
-                AppendCheckupLog("· " + fallback);
-                diskNote = fallback;
-            }
-
-            AppendCheckupLog("Test du dossier d’accès rapide Téléchargements…");
-            await Task.Delay(250);
-            string downloadsPath = Environment.ExpandEnvironmentVariables(downloadsPathBox.Text.Trim().Trim('"'));
-            string downloadsLine;
-            if (!Directory.Exists(downloadsPath))
-            {
-                downloadsLine = "Dossier Téléchargements non trouvé : " + downloadsPath;
-            }
-            else
-            {
-                // Downloads files count as candidates when older than 18 days and with a cache
-                // extension; only counted here, nothing is deleted.
-                DateTime cutoff = DateTime.Now.AddDays(-18);
-                int candidates = 0;
-                foreach (string name in Directory.GetFiles(downloadsPath))
-                {
-                    FileInfo info = new FileInfo(name);
-                    if (info.LastWriteTime < cutoff && cacheExtensions.Contains(info.Extension)) candidates++;
-                }
-                downloadsLine = candidates == 0
-                    ? "Dossier Téléchargements test : aucun cache candidate trouvé."
-                    : "Dossier Téléchargements test : cache candidates trouvées: " + candidates;
-            }
-            if (mmdb.cat5 != null) mmdb.cat5.Checked = true;
-
-            report += "- " + downloadsLine + "\r\n";
-            AppendCheckupLog("· " + downloadsLine);
-            AppendCheckupLog("Vérification de l’état de santé des fichiers SSD/disque…");
-            await Task.Delay(250);
-            report += "- " + diskNote + "\r\n";
-            AppendCheckupLog("· " + diskNote);
-
-            fullCheckupProgress.Style = ProgressBarStyle.Blocks;
-            fullCheckupProgress.Value = 82;
-            fullCheckupStatus.Text = "Vérifications Windows prêtes à démarrer.";
-            AppendCheckupLog("");
-            AppendCheckupLog("Veuillez approuver l’autorisation administrateur. La vérification ouvrira une fenêtre dédiée qui reste ouverte jusqu’à confirmation de ta part.");
-            // An exception here, such as a refused elevation prompt, escapes this method with the
-            // button still disabled.
-            StartSystemIntegrityCheck();
-            Log(downloadsLine);
         }
 
         /// <summary>

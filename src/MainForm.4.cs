@@ -186,44 +186,9 @@ namespace LandeTro
             // Install stays disabled until an item is checked; the ItemChecked handler above keeps
             // its state current.
             driverInstallButton.Enabled = false;
-            driverInstallButton.Click += async delegate { await InstallSelectedDrivers(); };
+            driverInstallButton.Click += async delegate { await InstallSelectedDriversAsync(); };
             Label(list, "Chaque paquet est téléchargé depuis le service Windows Update. Installation sur sélection et confirmation ; aucun redémarrage automatique.", 269, 311, 520, 38, 9F, muted, false);
         }
 
-        private async Task SearchOnlineDrivers()
-        {
-            // All three controls are reset before the search so a second click cannot run twice
-            // and stale results cannot be installed. The finally block re-enables search and
-            // recomputes the install button from whatever is checked.
-            driverSearchButton.Enabled = false; driverInstallButton.Enabled = false; driverList.Items.Clear();
-            driverSearchStatus.Text = "Recherche en cours dans les pilotes fournis par les fabricants…";
-            try
-            {
-                // The Windows Update query runs on a worker thread; the await resumes on the UI
-                // thread, so the list and labels below are updated safely.
-                List<string[]> results = await Task.Run(() => FindWindowsUpdateDrivers());
-                if (results.Count == 0)
-                {
-                    driverSearchStatus.Text = "Aucun pilote supplémentaire trouvé ; le PC semble déjà à jour.";
-                    Report("Pilotes en ligne à jour", "Microsoft Update n’a proposé aucun pilote complémentaire pour ce PC.");
-                    return;
-                }
-                foreach (string[] result in results)
-                {
-                    // Each result array fills the row's cells in column order: device,
-                    // manufacturer, version/date, proposed package. Items start unchecked so
-                    // nothing is installed without an explicit choice.
-                    ListViewItem item = new ListViewItem(result); item.Checked = false; driverList.Items.Add(item);
-                }
-                driverSearchStatus.Text = results.Count + " pilote(s) / mise(s) à jour trouvé(s). Sélectionne ce que tu veux installer.";
-                Report("Pilotes en ligne", "Une recherche fabricant/Windows Update a trouvé " + results.Count + " mise(s) à jour de pilotes.");
-            }
-            catch (Exception ex)
-            {
-                driverSearchStatus.Text = "La recherche a échoué : " + ex.Message;
-                MessageBox.Show(this, "Impossible d’interroger Windows Update pour les pilotes : " + ex.Message, "Pilotes", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-            finally { driverSearchButton.Enabled = true; UpdateDriverInstallButton(); }
-        }
     }
 }

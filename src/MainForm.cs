@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing.Drawing2D;
 using System.IO;
 using System.Management;
 using System.Net.NetworkInformation;
@@ -12,6 +14,106 @@ namespace LandeTro
 {
     internal sealed partial class MainForm : Form
     {
+        // Palette taken from the splash screen's colours.
+        readonly Color bg = Color.FromArgb(12, 16, 25), fg = Color.FromArgb(235, 242, 250), muted = Color.FromArgb(151, 190, 201);
+        readonly Color cyan = Color.FromArgb(62, 218, 242), green = Color.FromArgb(119, 224, 198), edge = Color.FromArgb(53, 92, 116);
+        readonly Color panel = Color.FromArgb(13, 34, 48), panel2 = Color.FromArgb(21, 43, 58);
+
+        // Shell.
+        Panel mainHeader, navBar, pageHost;
+        Button homeButton, windowModeButton;
+        Label pageTitle, headerMeta;
+        readonly Dictionary<string, Button> nav = new Dictionary<string, Button>();
+        readonly Dictionary<string, Panel> pages = new Dictionary<string, Panel>();
+        readonly ToolTip navTips = new ToolTip();
+        readonly Dictionary<Control, Rectangle> designBounds = new Dictionary<Control, Rectangle>();
+        readonly Dictionary<Control, float> designFontSizes = new Dictionary<Control, float>();
+        readonly Dictionary<ListView, int[]> designColumnWidths = new Dictionary<ListView, int[]>();
+        string activePage;
+        bool borderlessFullscreen;
+        Rectangle windowedBounds;
+        FormWindowState windowedState;
+        readonly Timer performanceLiveTimer = new Timer();
+        readonly ListBox activity = new ListBox();
+        NotifyIcon tray;
+        bool allowClose;
+
+        // Performance.
+        TachometerGauge cpuLiveGauge, memoryLiveGauge, gpuLiveGauge, diskActivityLiveGauge, diskStorageLiveGauge;
+        Label perfAdvice, processListHint;
+        ListView processList;
+        Button diagnosticButton, boostCpuRamButton;
+        bool hasPerformanceReport, havePreviousCpuSample, busy;
+        ulong previousCpuIdle, previousCpuKernel, previousCpuUser;
+
+        // Cleaning.
+        CheckedListBox cleanList;
+        Label cleanState;
+        Button scanButton, cleanButton;
+        List<CleanupCategory> cleanupCategories;
+        List<CacheFile> cachedFiles = new List<CacheFile>();
+        bool cachedRecycleBinSelected;
+        long cachedRecycleBinItems, cachedRecycleBinBytes;
+
+        // Check-up and repairs.
+        Label fullCheckupStatus, systemRepairStatus;
+        FuturisticProgressBar fullCheckupProgress, systemRepairProgress;
+        RichTextBox fullCheckupLog, systemRepairLog;
+        Button fullCheckupButton, systemRepairButton;
+        Timer fullCheckupTimer, systemRepairTimer;
+        string fullCheckupLogPath, systemRepairLogPath;
+        int fullCheckupLogLength, systemRepairLogLength;
+        Process fullCheckupProcess, systemRepairProcess;
+        bool systemCheckRunning, systemRepairRunning;
+
+        // Drivers, Internet, security and TPM.
+        ListView driverList, networkList;
+        Label driverSearchStatus, networkStatus, networkLocalStatus, networkTiming, defenderStatus, tpmStatus, tpmDetails;
+        Button driverSearchButton, driverInstallButton, networkTestButton;
+        bool driverSearchBusy, driverInstallBusy, networkBusy;
+        string pcManufacturer, pcModel;
+
+        // Game booster.
+        FlowLayoutPanel gameCards;
+        readonly List<string> gamePaths = new List<string>();
+        readonly List<IntPtr> minimizedGameWindows = new List<IntPtr>();
+        bool gameModeRunning;
+
+        public MainForm()
+        {
+            Text = "Répar’Boost";
+            BackColor = bg;
+            ForeColor = fg;
+            Font = new Font("Segoe UI", 9f);
+            // 859x804 leaves pageHost the 827x640 design once the 16-pixel margins, header and
+            // navigation bar are taken off.
+            ClientSize = new Size(859, 804);
+            MinimumSize = SizeFromClientSize(ClientSize);
+            StartPosition = FormStartPosition.CenterScreen;
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
+
+            tray = new NotifyIcon();
+            tray.Text = "Répar’Boost";
+            tray.Icon = Icon;
+            tray.ContextMenuStrip = new ContextMenuStrip();
+            tray.ContextMenuStrip.Items.Add("Ouvrir Répar’Boost", null, OnTrayOpenClick);
+            tray.ContextMenuStrip.Items.Add("Pilotes", null, OnTrayDriversClick);
+            tray.ContextMenuStrip.Items.Add("Quitter", null, OnTrayExitClick);
+            tray.DoubleClick += OnTrayDoubleClick;
+            tray.Visible = true;
+
+            // A user close only hides the window to the notification area; the tray's Quitter
+            // sets allowClose first.
+            FormClosing += delegate (object sender, FormClosingEventArgs e)
+            {
+                if (allowClose || e.CloseReason != CloseReason.UserClosing) return;
+                e.Cancel = true;
+                Hide();
+            };
+            FormClosed += OnMainFormClosed;
+            BuildInterface();
+        }
+
         void BuildInterface()
         {
             mainHeader = Card(this, 16, 16, Math.Max(100, ClientSize.Width - 32), 64, panel);
@@ -550,6 +652,91 @@ namespace LandeTro
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                     foreach (string path in dialog.FileNames) AddGameCard(path, true);
             }
+        }
+
+        /// <summary>
+        /// A rounded card added to parent; a null background means the panel colour.
+        /// </summary>
+        Panel Card(Control parent, int x, int y, int width, int height, Color? background = null)
+        {
+            Panel card = new Panel();
+            card.Location = new Point(x, y);
+            card.Size = new Size(width, height);
+            card.BackColor = background ?? panel;
+            card.SizeChanged += delegate { SetRoundedRegion(card, 14); };
+            SetRoundedRegion(card, 14);
+            parent.Controls.Add(card);
+            return card;
+        }
+
+        Label Label(Control parent, string text, int x, int y, int width, int height, float size, Color color, bool bold = false)
+        {
+            Label label = new Label();
+            label.Text = text;
+            label.Location = new Point(x, y);
+            label.Size = new Size(width, height);
+            label.ForeColor = color;
+            label.BackColor = Color.Transparent;
+            label.Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular);
+            label.AutoEllipsis = true;
+            parent.Controls.Add(label);
+            return label;
+        }
+
+        Button Action(Control parent, string text, int x, int y, int width, int height, bool primary = false)
+        {
+            FuturisticActionButton button = new FuturisticActionButton(primary, panel2, edge, fg, cyan, green);
+            button.Text = text;
+            button.Location = new Point(x, y);
+            button.Size = new Size(width, height);
+            button.Font = new Font("Segoe UI", 9.5f, FontStyle.Bold);
+            parent.Controls.Add(button);
+            return button;
+        }
+
+        void StyleDataList(ListView list)
+        {
+            list.BorderStyle = BorderStyle.None;
+            list.BackColor = panel2;
+            list.ForeColor = fg;
+            list.Font = new Font("Segoe UI", 9.5f);
+            list.HeaderStyle = ColumnHeaderStyle.Nonclickable;
+        }
+
+        static void SetRoundedRegion(Control control, int radius)
+        {
+            if (control.Width <= 0 || control.Height <= 0) return;
+            using (GraphicsPath path = RoundedPath(new Rectangle(0, 0, control.Width, control.Height), radius))
+                control.Region = new Region(path);
+        }
+
+        static GraphicsPath RoundedPath(Rectangle bounds, int radius) => FuturisticProgressBar.MakePath(bounds, radius * 2);
+
+        /// <summary>
+        /// Crops the image to the bounding box of its non-transparent pixels; a fully transparent
+        /// image is returned whole.
+        /// </summary>
+        static Image TrimTransparentEdges(Image source)
+        {
+            using (Bitmap bitmap = new Bitmap(source))
+            {
+                Rectangle visible = Rectangle.Empty;
+                for (int y = 0; y < bitmap.Height; y++)
+                    for (int x = 0; x < bitmap.Width; x++)
+                        if (bitmap.GetPixel(x, y).A > 0) visible = visible.IsEmpty ? new Rectangle(x, y, 1, 1) : Rectangle.Union(visible, new Rectangle(x, y, 1, 1));
+                if (visible.IsEmpty) visible = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
+                Bitmap trimmed = new Bitmap(visible.Width, visible.Height);
+                using (Graphics g = Graphics.FromImage(trimmed))
+                    g.DrawImage(bitmap, new Rectangle(0, 0, visible.Width, visible.Height), visible, GraphicsUnit.Pixel);
+                return trimmed;
+            }
+        }
+
+        void ShowWindow()
+        {
+            Show();
+            if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+            Activate();
         }
     }
 }

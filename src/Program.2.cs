@@ -80,42 +80,6 @@ namespace LandeTro
         {
             await RunDefenderAction("Update-MpSignature", "Mise à jour des signatures");
         }
-        private async Task RefreshDefenderStatus()
-        {
-            defenderStatus.Text = "Vérification de Microsoft Defender…";
-            try {
-                // PowerShell runs on a worker thread, and the await resumes on the UI thread,
-                // which is what makes the label updates here legal.
-                string status = await Task.Factory.StartNew<string>(delegate { return RunPowerShell("$s=Get-MpComputerStatus; 'Antivirus=' + $s.AntivirusEnabled + ';TempsReel=' + $s.RealTimeProtectionEnabled + ';Signatures=' + $s.AntivirusSignatureLastUpdated"); });
-                string cleaned = status;
-                // Both flags must read True (compared without regard to case) to report active
-                // protection; any other output, including an empty string, falls to the raw-status
-                // branch.
-                if (cleaned.IndexOf("Antivirus=True", StringComparison.OrdinalIgnoreCase) >= 0 && cleaned.IndexOf("TempsReel=True", StringComparison.OrdinalIgnoreCase) >= 0) defenderStatus.Text = "Microsoft Defender est actif ; protection en temps réel activée.\r\n" + cleaned.Trim();
-                else defenderStatus.Text = "État reçu : " + cleaned.Trim() + "\r\nSi un autre antivirus est installé, consulte Sécurité Windows.";
-                Log("État Defender vérifié.");
-            } catch (Exception ex) { defenderStatus.Text = "État indisponible : " + ex.Message + "\r\nOuvre Sécurité Windows pour vérifier la protection."; }
-        }
-        private async Task RunDefenderAction(string command, string description)
-        {
-            // Shares the busy flag with the performance page, so a Defender action and a
-            // measurement never overlap; a click while busy is ignored without any message.
-            if (busy) return;
-            if (MessageBox.Show(this, description + " via Microsoft Defender ?", "Confirmer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-            busy = true;
-            try {
-                defenderStatus.Text = description + " en cours…";
-                // The trailing echo ensures there is output even when the cmdlet prints nothing;
-                // the empty-output fallback on line 90 still covers the case where nothing comes
-                // back.
-                string output = await Task.Factory.StartNew<string>(delegate { return RunPowerShell(command + "; 'Commande terminée.'"); });
-                string trimmed = output;
-                defenderStatus.Text = trimmed.Trim().Length == 0 ? description + " demandée à Defender." : trimmed.Trim();
-                Log(description + " demandée à Microsoft Defender.");
-                MessageBox.Show(this, description + " transmise à Microsoft Defender. Consulte Sécurité Windows pour suivre son avancement.", "Sécurité Windows", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            } catch (Exception ex) { defenderStatus.Text = "Action impossible : " + ex.Message; Log("Erreur Defender : " + ex.Message); }
-            finally { busy = false; }
-        }
         private async Task RefreshPerformancePage()
         {
             // The busy flag is set before any await, so re-entry from the UI thread is blocked;
@@ -127,7 +91,7 @@ namespace LandeTro
             perfAdvice.Text = "Mesure du processeur et des processus sur une seconde…";
             if (!hasPerformanceReport && processListHint != null) { processListHint.Text = "La liste des applications se charge automatiquement…"; processListHint.Visible = true; processListHint.BringToFront(); }
             try {
-                PerformanceReport report = await Task.Factory.StartNew<PerformanceReport>(delegate { return MeasurePerformance(); });
+                PerformanceReport report = await Task.Factory.StartNew<PerformanceReport>(delegate { return CollectPerformanceReport(); });
                 DisplayPerformanceReport(report);
             } catch (Exception ex) { perfAdvice.Text = "Diagnostic incomplet : " + ex.Message; Log("Diagnostic performances indisponible : " + ex.Message); }
             finally { busy = false; diagnosticButton.Enabled = true; boostCpuRamButton.Enabled = true; }

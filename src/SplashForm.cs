@@ -236,7 +236,7 @@ namespace LandeTro
             }
         }
 
-        private static GraphicsPath MakePath(Rectangle r, int diameter)
+        internal static GraphicsPath MakePath(Rectangle r, int diameter)
         {
             GraphicsPath path = new GraphicsPath();
             // The diameter is limited to the rectangle's smaller side so the corner arcs never
