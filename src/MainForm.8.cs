@@ -858,8 +858,8 @@ namespace LandeTro
         }
 
         /// <summary>
-        /// Collects a live sample off the UI thread; a failure is only logged. The sample is not
-        /// used further here.
+        /// Collects a live sample off the UI thread and hands each value to its gauge; a failure
+        /// is only logged.
         /// </summary>
         async Task RefreshLivePerformance()
         {
@@ -882,6 +882,20 @@ namespace LandeTro
                 return;
             }
 
+            ShowGauge(cpuLiveGauge, sample.CpuAvailable ? sample.CpuPercent : (double?)null, sample.ThermalZoneCelsius.HasValue ? "Température " + sample.ThermalZoneCelsius.Value.ToString("N0") + " °C" : "Sans capteur de température", "Mesure en cours…");
+            ShowGauge(memoryLiveGauge, sample.MemoryAvailable ? sample.MemoryPercent : (double?)null, "Mémoire physique", "Compteur indisponible");
+            ShowGauge(gpuLiveGauge, sample.GpuPercent, "Moteur 3D le plus chargé", "Capteur GPU indisponible");
+            ShowGauge(diskActivityLiveGauge, sample.DiskActivityPercent, "Temps d’activité", "Compteur indisponible");
+            ShowGauge(diskStorageLiveGauge, sample.DiskStorageAvailable ? sample.DiskStoragePercent : (double?)null, Bytes(sample.DiskFree) + " libres", "Volume système illisible");
+        }
+
+        /// <summary>
+        /// Shows a 0–100 reading such as "42 %", or the reason when the value is missing.
+        /// </summary>
+        static void ShowGauge(TachometerGauge gauge, double? percent, string note, string missing)
+        {
+            if (percent.HasValue) gauge.SetReading(percent.Value, 100, percent.Value.ToString("N0") + " %", note);
+            else gauge.SetUnavailable(missing);
         }
 
 

@@ -42,6 +42,8 @@ namespace LandeTro.Tests
 
         public static MainForm Open()
         {
+            // Awaits in the form resume on its own thread, as under Application.Run, not on xunit's context.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             MainForm form = new MainForm();
             form.Show();
             Pump(() => form.Visible);
