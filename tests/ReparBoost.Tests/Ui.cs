@@ -65,7 +65,12 @@ namespace LandeTro.Tests
 
         public static Button Button(Control parent, string text) => All(parent).OfType<Button>().First(b => b.Text == text);
 
-        public static void Click(MainForm form, string page, string text) => Button(Page(form, page), text).PerformClick();
+        /// <summary>Shows the page, as PerformClick only clicks a visible button, then clicks the button named.</summary>
+        public static void Click(MainForm form, string page, string text)
+        {
+            if (!Page(form, page).Visible) Get<Dictionary<string, Button>>(form, "nav")[page].PerformClick();
+            Button(Page(form, page), text).PerformClick();
+        }
     }
 
     /// <summary>
