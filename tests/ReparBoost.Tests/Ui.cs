@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -15,6 +16,14 @@ namespace LandeTro.Tests
     internal static class Ui
     {
         const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+
+        /// <summary>A folder of the checkout's stubs/, found above the test assembly.</summary>
+        public static string Stubs(string relative)
+        {
+            string folder = Path.GetDirectoryName(typeof(Ui).Assembly.Location);
+            while (!Directory.Exists(Path.Combine(folder, "stubs"))) folder = Path.GetDirectoryName(folder);
+            return Path.Combine(folder, "stubs", relative);
+        }
 
         public static T Get<T>(object target, string name) => (T)target.GetType().GetField(name, Members).GetValue(target);
 
