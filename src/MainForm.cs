@@ -720,11 +720,11 @@ namespace LandeTro
         {
             using (Bitmap bitmap = new Bitmap(source))
             {
-                Rectangle visible = Rectangle.Empty;
+                int left = bitmap.Width, top = bitmap.Height, right = -1, bottom = -1;
                 for (int y = 0; y < bitmap.Height; y++)
                     for (int x = 0; x < bitmap.Width; x++)
-                        if (bitmap.GetPixel(x, y).A > 0) visible = visible.IsEmpty ? new Rectangle(x, y, 1, 1) : Rectangle.Union(visible, new Rectangle(x, y, 1, 1));
-                if (visible.IsEmpty) visible = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
+                        if (bitmap.GetPixel(x, y).A > 0) { left = Math.Min(left, x); right = Math.Max(right, x); top = Math.Min(top, y); bottom = y; }
+                Rectangle visible = right < 0 ? new Rectangle(0, 0, bitmap.Width, bitmap.Height) : Rectangle.FromLTRB(left, top, right + 1, bottom + 1);
                 Bitmap trimmed = new Bitmap(visible.Width, visible.Height);
                 using (Graphics g = Graphics.FromImage(trimmed))
                     g.DrawImage(bitmap, new Rectangle(0, 0, visible.Width, visible.Height), visible, GraphicsUnit.Pixel);
