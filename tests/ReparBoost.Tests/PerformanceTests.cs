@@ -14,7 +14,7 @@ namespace LandeTro.Tests
         static MainForm OpenPerformance()
         {
             MainForm form = Ui.Open();
-            Ui.Get<System.Collections.Generic.Dictionary<string, Button>>(form, "nav")["Performance"].PerformClick();
+            Ui.Show(form, "Performance");
             return form;
         }
 

@@ -34,7 +34,7 @@ namespace LandeTro.Tests
 
         static Label OpenSecurity(MainForm form)
         {
-            Ui.Get<System.Collections.Generic.Dictionary<string, Button>>(form, "nav")["Sécurité"].PerformClick();
+            Ui.Show(form, "Sécurité");
             Label status = Ui.Get<Label>(form, "defenderStatus");
             Ui.Pump(() => status.Text != "Lecture de l’état de Defender…");
             return status;

@@ -103,7 +103,6 @@ namespace LandeTro.Tests
                 Assert.EndsWith("seconde ligne", (string)activity.Items[0]);
                 Assert.EndsWith("première ligne", (string)activity.Items[1]);
 
-                Ui.Get<Dictionary<string, Button>>(form, "nav")["Activité"].PerformClick();
                 Ui.Click(form, "Activité", "EFFACER LE JOURNAL");
                 Assert.Empty(activity.Items);
             }

@@ -74,10 +74,13 @@ namespace LandeTro.Tests
 
         public static Button Button(Control parent, string text) => All(parent).OfType<Button>().First(b => b.Text == text);
 
+        /// <summary>Shows the page through its navigation button.</summary>
+        public static void Show(MainForm form, string page) => Get<Dictionary<string, Button>>(form, "nav")[page].PerformClick();
+
         /// <summary>Shows the page, as PerformClick only clicks a visible button, then clicks the button named.</summary>
         public static void Click(MainForm form, string page, string text)
         {
-            if (!Page(form, page).Visible) Get<Dictionary<string, Button>>(form, "nav")[page].PerformClick();
+            if (!Page(form, page).Visible) Show(form, page);
             Button(Page(form, page), text).PerformClick();
         }
     }
