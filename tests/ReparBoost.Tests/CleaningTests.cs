@@ -129,7 +129,7 @@ namespace LandeTro.Tests
 
         object CacheFile(string category, string root, string path)
         {
-            object file = Activator.CreateInstance(typeof(MainForm).GetNestedType("CacheFile", System.Reflection.BindingFlags.NonPublic), true);
+            object file = Ui.New("CacheFile");
             Ui.Set(file, "Category", category);
             Ui.Set(file, "Root", Path.Combine(local, root));
             Ui.Set(file, "Path", Path.Combine(local, path));

@@ -9,7 +9,7 @@ namespace LandeTro.Tests
     {
         static object Update(bool eulaAccepted)
         {
-            object update = Activator.CreateInstance(typeof(MainForm).GetNestedType("DriverUpdateInfo", System.Reflection.BindingFlags.NonPublic), true);
+            object update = Ui.New("DriverUpdateInfo");
             Ui.Set(update, "Id", "0c1d2e3f-0000-4000-8000-000000000001");
             Ui.Set(update, "Title", "Pilote d’essai");
             Ui.Set(update, "EulaAccepted", eulaAccepted);

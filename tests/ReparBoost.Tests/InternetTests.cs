@@ -64,7 +64,7 @@ namespace LandeTro.Tests
 
         static object Probe(MainForm form, string kind, string url)
         {
-            object probeKind = Enum.Parse(typeof(MainForm).GetNestedType("SpeedProbeKind", System.Reflection.BindingFlags.NonPublic), kind);
+            object probeKind = Enum.Parse(Ui.Nested("SpeedProbeKind"), kind);
             return Ui.Call(form, "ProbeInternet", "sonde", url, probeKind);
         }
 

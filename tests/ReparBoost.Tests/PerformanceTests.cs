@@ -92,11 +92,10 @@ namespace LandeTro.Tests
 
         static object Candidate(double cpu, long memory)
         {
-            Type form = typeof(MainForm);
-            object usage = Activator.CreateInstance(form.GetNestedType("ProcessUsage", System.Reflection.BindingFlags.NonPublic), true);
+            object usage = Ui.New("ProcessUsage");
             Ui.Set(usage, "CpuPercent", cpu);
             Ui.Set(usage, "Memory", memory);
-            object candidate = Activator.CreateInstance(form.GetNestedType("BoostCandidate", System.Reflection.BindingFlags.NonPublic), true);
+            object candidate = Ui.New("BoostCandidate");
             Ui.Set(candidate, "Usage", usage);
             return candidate;
         }

@@ -25,6 +25,12 @@ namespace LandeTro.Tests
             return Path.Combine(folder, "stubs", relative);
         }
 
+        /// <summary>A private nested type of MainForm, by name.</summary>
+        public static Type Nested(string name) => typeof(MainForm).GetNestedType(name, BindingFlags.NonPublic);
+
+        /// <summary>A new instance of a private nested class of MainForm.</summary>
+        public static object New(string name) => Activator.CreateInstance(Nested(name), true);
+
         public static T Get<T>(object target, string name) => (T)target.GetType().GetField(name, Members).GetValue(target);
 
         public static void Set(object target, string name, object value) => target.GetType().GetField(name, Members).SetValue(target, value);
