@@ -173,22 +173,6 @@ namespace LandeTro
 
                 DisplayPerformanceReport(report);
 
-                Log(
-                    string.Format(
-                        "Diagnostic performances : CPU {0:N0} %, RAM {1:N0} %, GPU {2}.",
-
-                        report.CpuPercent,
-
-                        report.RamPercent,
-
-                        report.Gpu3D.HasValue
-
-                            ? report.Gpu3D.Value.ToString("N0") + "%"
-
-                            : "non disponible"
-                    )
-                );
-
             }
             catch (Exception ex)
             {
@@ -205,8 +189,7 @@ namespace LandeTro
 
         /// <summary>
         /// Fills the process list with the report's order. Each row's Tag holds the process id, and
-        /// the hint is shown only when the list is empty. This also writes a log line, so callers
-        /// that log again produce duplicates.
+        /// the hint is shown only when the list is empty. This also writes a log line.
         /// </summary>
         void DisplayPerformanceReport(PerformanceReport report)
         {
@@ -2077,9 +2060,8 @@ namespace LandeTro
 
 
             // Only the first matching condition sets the advice, so priority is CPU ≥ 85 %, then
-            // RAM ≥ 88 %, then system disk free < 10 %, then 3D GPU ≥ 95 %. When disk data is
-            // unavailable, DiskFreePercent stays 0 and satisfies the < 10 test, so the disk advice
-            // is shown.
+            // RAM ≥ 88 %, then system disk free < 10 %, then 3D GPU ≥ 95 %. The disk advice needs
+            // DiskAvailable, as DiskFreePercent stays 0 when the drive could not be read.
             if (report.CpuPercent >= 85)
                 report.Advice =
 
@@ -2112,7 +2094,7 @@ namespace LandeTro
 
             else if (
 
-                report.DiskFreePercent < 10)
+                report.DiskAvailable && report.DiskFreePercent < 10)
                 report.Advice =
 
 

@@ -26,7 +26,12 @@ namespace LandeTro.Tests
             Assert.Contains(processes.Items.Cast<ListViewItem>(), row => (int)row.Tag == self);
             string advice = Ui.Get<Label>(form, "perfAdvice").Text;
             Assert.Contains(Advices, start => advice.StartsWith(start, StringComparison.Ordinal));
+            // The system drive cannot be read under Mono, so no advice may speak of its free space.
+            Assert.False(advice.StartsWith(Advices[2], StringComparison.Ordinal), advice);
         }
+
+        static int DiagnosticLines(MainForm form) =>
+            Ui.Get<ListBox>(form, "activity").Items.Cast<string>().Count(line => line.Contains("  Diagnostic performances : CPU "));
 
         [Fact]
         public void OpeningThePageListsProcessesAndAdvisesAndRefreshDoesItAgain()
@@ -35,9 +40,11 @@ namespace LandeTro.Tests
             try
             {
                 AssertReport(form);
+                int logged = DiagnosticLines(form);
                 Ui.Click(form, "Performance", "ACTUALISER");
                 Assert.False(Ui.Get<bool>(form, "hasPerformanceReport"));
                 AssertReport(form);
+                Assert.Equal(logged + 1, DiagnosticLines(form));
             }
             finally { Ui.Quit(form); }
         }
