@@ -137,6 +137,26 @@ namespace LandeTro.Tests
         }
 
         [Fact]
+        public void SiteDataButtonStartsTheBrowserFoundUnderProgramFiles()
+        {
+            // Program Files is an empty path under Mono: the stand-in browsers lie under the
+            // working directory, as with the start command.
+            string previousDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Ui.Stubs("system32");
+            MainForm form = Ui.Open();
+            try
+            {
+                using (new Dialogs("Navigateur introuvable", "OK")) Ui.Click(form, "Nettoyage", "Firefox · données de site");
+                Assert.EndsWith("Ouverture des réglages de Firefox (cookies et données de sites).", (string)Ui.Get<ListBox>(form, "activity").Items[0]);
+            }
+            finally
+            {
+                Ui.Quit(form);
+                Environment.CurrentDirectory = previousDirectory;
+            }
+        }
+
+        [Fact]
         public void IsSafeCleanupTargetRefusesOutsideRootSymlinkedFolderAndProtectedExtension()
         {
             const string browsers = "Passe 2 · Caches navigateurs", cache = "Google/Chrome/User Data/Default/Cache";
