@@ -85,10 +85,12 @@ namespace LandeTro
             BackColor = bg;
             ForeColor = fg;
             Font = new Font("Segoe UI", 9f);
-            // 859x804 leaves pageHost the 827x640 design once the 16-pixel margins, header and
-            // navigation bar are taken off.
+            // The minimum, 859x804, leaves pageHost the 827x640 design once the 16-pixel margins,
+            // header and navigation bar are taken off. The window starts wider, where the header's
+            // page title leaves "SYSTÈME ACTIF" clear.
             ClientSize = new Size(859, 804);
             MinimumSize = SizeFromClientSize(ClientSize);
+            ClientSize = new Size(960, 804);
             StartPosition = FormStartPosition.CenterScreen;
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 

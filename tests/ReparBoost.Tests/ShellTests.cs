@@ -18,6 +18,8 @@ namespace LandeTro.Tests
                 Assert.Equal(9, nav.Count);
                 Assert.True(Ui.Page(form, "Tableau de bord").Visible);
                 Assert.Equal("Tableau de bord", title.Text);
+                // The window starts wide enough for the header to show "SYSTÈME ACTIF" beside the title.
+                Assert.True(Ui.Get<Label>(form, "headerMeta").Left >= title.Right);
 
                 Control tile = Ui.All(Ui.Page(form, "Tableau de bord")).First(c => c.Text == "NETTOYAGE").Parent;
                 Ui.Button(tile, "OUVRIR").PerformClick();
