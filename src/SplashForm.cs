@@ -73,7 +73,6 @@ namespace LandeTro
                 Color.FromArgb(53, 92, 116),
                 Color.FromArgb(105, 202, 224),
                 Color.FromArgb(119, 224, 198));
-            progress.Style = ProgressBarStyle.Marquee;
             progress.MarqueeAnimationSpeed = 28;
             progress.Location = new Point(30, 165);
             progress.Size = new Size(382, 10);
@@ -87,7 +86,13 @@ namespace LandeTro
                 stageIndex = (stageIndex + 1) % stages.Length;
                 stage.Text = stages[stageIndex];
             };
-            animation.Start();
+            // Timers tick on the thread that starts them, so they start on Load, on the splash's
+            // own UI thread, and not here: Program builds this form on the main thread.
+            Load += delegate
+            {
+                progress.Style = ProgressBarStyle.Marquee;
+                animation.Start();
+            };
 
             // Applies a close that was requested before the handle existed and could not be
             // marshalled at that point.

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -38,6 +40,40 @@ namespace LandeTro.Tests
                 Assert.Equal("Répar’Boost — Tableau de bord", form.Text);
             }
             finally { Ui.Quit(form); }
+        }
+
+        [Fact]
+        public void NormalLaunchAnimatesTheSplashOnItsOwnThreadWhileTheDashboardIsBuilt()
+        {
+            // Program.Main runs on this thread, the main thread; a watcher hooks the splash's
+            // marquee timer, then quits through the tray menu once the dashboard shows.
+            List<Thread> ticks = new List<Thread>();
+            Thread main = Thread.CurrentThread;
+            Thread watcher = new Thread(() =>
+            {
+                Control bar = null;
+                while (bar == null) { Thread.Sleep(5); bar = OpenForm<SplashForm, FuturisticProgressBar>(); }
+                Ui.Get<System.Windows.Forms.Timer>(bar, "animationTimer").Tick += delegate { lock (ticks) ticks.Add(Thread.CurrentThread); };
+                MainForm form = null;
+                while (form == null || !form.Visible) { Thread.Sleep(5); form = OpenForm<MainForm, MainForm>(); }
+                form.BeginInvoke(new MethodInvoker(() => Ui.Get<NotifyIcon>(form, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "Quitter").PerformClick()));
+            });
+            watcher.IsBackground = true;
+            watcher.Start();
+            Ui.Call(typeof(Program), "Main", (object)new string[0]);
+            // The marquee moved while MainForm was being built, and never from the main thread.
+            lock (ticks)
+            {
+                Assert.NotEmpty(ticks);
+                Assert.DoesNotContain(main, ticks);
+            }
+        }
+
+        /// <summary>The first control of type T in the open form of type F, read from another thread while forms and controls come and go.</summary>
+        static T OpenForm<F, T>() where F : Form where T : Control
+        {
+            try { return Application.OpenForms.Cast<Form>().OfType<F>().SelectMany(f => new Control[] { f }.Concat(Ui.All(f))).OfType<T>().FirstOrDefault(); }
+            catch (Exception) { return null; }
         }
 
         [Fact]
