@@ -248,9 +248,9 @@ namespace LandeTro
             // The flag is set before the first await, so a second call made during the start-up
             // delay or while the game runs returns at the guard above.
             gameModeRunning = true;
+            Process game = null;
             try
             {
-                Process game;
                 ProcessStartInfo gameInfo = new ProcessStartInfo();
                 gameInfo.FileName = executable;
                 gameInfo.WorkingDirectory = Path.GetDirectoryName(executable);
@@ -286,6 +286,7 @@ namespace LandeTro
                 // while the old restore is still pending.
                 RestoreGameWindows();
                 gameModeRunning = false;
+                if (game != null) game.Dispose();
             }
         }
 

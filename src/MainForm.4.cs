@@ -145,7 +145,7 @@ namespace LandeTro
                 // The "runas" verb requires UseShellExecute = true and asks for elevation. If the
                 // user declines, Process.Start throws and the message below is shown; the launch
                 // is logged only when it succeeded.
-                Process.Start(new ProcessStartInfo(exe, args) { Verb = "runas", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Normal });
+                Process.Start(new ProcessStartInfo(exe, args) { Verb = "runas", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Normal })?.Dispose();
                 Log("Lancement de " + exe + " " + args);
             }
             catch (Exception ex)

@@ -274,8 +274,6 @@ namespace LandeTro
 
             var candidates = FindBoostCandidates(report);
 
-            candidates = FilterBoostCandidates(candidates);
-
             if (candidates.Count == 0)
             {
 
@@ -322,8 +320,11 @@ namespace LandeTro
 
                         // Each process is looked up again by id right before closing, and its name
                         // is checked, because the id may have been reused while the dialog was
-                        // open.
-                        using (Process process = Process.GetProcessById(item.Usage.Id))
+                        // open. An id no longer running means the application already exited.
+                        Process process;
+                        try { process = Process.GetProcessById(item.Usage.Id); }
+                        catch (ArgumentException) { return; }
+                        using (process)
                         {
 
                             if (!string.Equals(
@@ -406,7 +407,8 @@ namespace LandeTro
         /// <summary>
         /// Builds the list offered for closing: it skips this process, protected names, processes
         /// whose id now maps to a different name, windowless or hung processes, and processes that
-        /// cannot be opened. It then ranks by score and keeps at most 10.
+        /// cannot be opened. It then ranks by score, drops those FilterBoostCandidates drops, and
+        /// keeps at most 10.
         /// </summary>
         List<BoostCandidate> FindBoostCandidates(PerformanceReport report)
         {
@@ -493,6 +495,8 @@ namespace LandeTro
 
             });
 
+            candidates = FilterBoostCandidates(candidates);
+
             if (candidates.Count > 10)
                 candidates.RemoveRange(
                     10,
@@ -503,8 +507,8 @@ namespace LandeTro
 
         /// <summary>
         /// Drops candidates under 3 % CPU and under 700 MiB of memory; only one of the two
-        /// thresholds needs to be reached to stay in the list. This runs after the top-10 cut, so
-        /// it can only shrink the list.
+        /// thresholds needs to be reached to stay in the list. This runs before the top-10 cut, so
+        /// lighter applications cannot push one that reaches a threshold out of the list.
         /// </summary>
         List<BoostCandidate> FilterBoostCandidates(List<BoostCandidate> candidates)
         {

@@ -385,7 +385,12 @@ namespace LandeTro
                 }
                 float originalFont;
                 if (designFontSizes.TryGetValue(control, out originalFont))
+                {
+                    Font previous = control.Font;
                     control.Font = new Font(control.Font.FontFamily, Math.Max(8.5f, Math.Min(28f, originalFont * scale)), control.Font.Style);
+                    // Only the control's own font is disposed; one it inherits is its parent's.
+                    if (control.Parent != null && !ReferenceEquals(previous, control.Parent.Font)) previous.Dispose();
+                }
                 ListView list = control as ListView;
                 int[] widths;
                 if (list != null && designColumnWidths.TryGetValue(list, out widths))
@@ -437,12 +442,14 @@ namespace LandeTro
             // can be restored when full screen ends.
             if (!borderlessFullscreen)
             {
-                windowedBounds = Bounds;
+                windowedBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
                 windowedState = WindowState;
                 borderlessFullscreen = true;
                 // The border is removed before maximizing so the maximized window covers the whole
-                // screen, taskbar area included, without a frame.
+                // screen, taskbar area included, without a frame. A maximized window is restored
+                // first, as only a change of state maximizes it again without its frame.
                 FormBorderStyle = FormBorderStyle.None;
+                if (WindowState == FormWindowState.Maximized) WindowState = FormWindowState.Normal;
                 WindowState = FormWindowState.Maximized;
                 windowModeButton.Text = "❐";
                 navTips.SetToolTip(windowModeButton, "Quitter le plein écran (F11 ou Échap)");
@@ -516,12 +523,13 @@ namespace LandeTro
             {
                 e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 e.Graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+                e.Graphics.ScaleTransform(orb.Width / 58f, orb.Height / 58f);
                 using (System.Drawing.Drawing2D.GraphicsPath circle = new System.Drawing.Drawing2D.GraphicsPath())
                 using (Pen ringLight = new Pen(Color.FromArgb(190, accent), 2f))
                 using (Pen ringDark = new Pen(Color.FromArgb(70, accent), 2f))
                 {
-                    // Drawing is relative to the fixed 58x58 orb, so the 47-pixel ring leaves a
-                    // 5-pixel margin on each side.
+                    // Drawing is relative to the 58x58 design, scaled to the orb, so the 47-pixel
+                    // ring leaves a 5-pixel margin on each side.
                     circle.AddEllipse(5, 5, 47, 47);
                     e.Graphics.DrawArc(ringLight, 5, 5, 47, 47, 215, 120); // gauche et haut
                     e.Graphics.DrawArc(ringDark, 5, 5, 47, 47, 35, 120);   // droite et bas
@@ -529,7 +537,7 @@ namespace LandeTro
                 }
             };
             // The region is rebuilt on every resize so the orb stays round after page scaling.
-            orb.SizeChanged += delegate { SetRoundedRegion(orb, 29); };
+            orb.SizeChanged += delegate { SetRoundedRegion(orb, orb.Width / 2); };
             SetRoundedRegion(orb, 29);
             parent.Controls.Add(orb);
             orb.Cursor = Cursors.Hand;
