@@ -52,8 +52,9 @@ namespace LandeTro.Tests
             Thread watcher = new Thread(() =>
             {
                 Control bar = null;
-                while (bar == null) { Thread.Sleep(5); bar = OpenForm<SplashForm, FuturisticProgressBar>(); }
-                Ui.Get<System.Windows.Forms.Timer>(bar, "animationTimer").Tick += delegate { lock (ticks) ticks.Add(Thread.CurrentThread); };
+                System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+                while (bar == null && clock.Elapsed.TotalSeconds < 30) { Thread.Sleep(5); bar = OpenForm<SplashForm, FuturisticProgressBar>(); }
+                if (bar != null) Ui.Get<System.Windows.Forms.Timer>(bar, "animationTimer").Tick += delegate { lock (ticks) ticks.Add(Thread.CurrentThread); };
                 MainForm form = null;
                 while (form == null || !form.Visible) { Thread.Sleep(5); form = OpenForm<MainForm, MainForm>(); }
                 form.BeginInvoke(new MethodInvoker(() => Ui.Get<NotifyIcon>(form, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "Quitter").PerformClick()));
