@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Management;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Microsoft.CSharp.RuntimeBinder;
-using System.Runtime.CompilerServices;
-using SPoint = System.Drawing.Point;
-using SSize = System.Drawing.Size;
 
 namespace LandeTro
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Management;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace LandeTro
 {

@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.Management;
-using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Drawing.Text;
-using System.Security.Principal;
 
 namespace LandeTro
 {
