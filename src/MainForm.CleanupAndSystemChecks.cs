@@ -51,20 +51,20 @@ namespace LandeTro
             AddFirefoxCacheRoots(browsers.Roots, Path.Combine(local, "Mozilla", "Firefox", "Profiles"));
             categories.Add(browsers);
 
-            CleanupCategory screens = new CleanupCategory
+            CleanupCategory graphics = new CleanupCategory
             {
                 Name = "Passe 3 · Caches graphiques",
                 Pass = 3,
                 PassName = "Caches graphiques",
                 DefaultChecked = true
             };
-            screens.Roots.Add(Path.Combine(local, "D3DSCache"));
-            screens.Roots.Add(Path.Combine(local, "NVIDIA", "DXCache"));
-            screens.Roots.Add(Path.Combine(local, "NVIDIA", "GLCache"));
-            screens.Roots.Add(Path.Combine(local, "AMD", "DxCache"));
-            screens.Roots.Add(Path.Combine(local, "AMD", "GLCache"));
-            screens.Roots.Add(Path.Combine(local, "Intel", "ShaderCache"));
-            categories.Add(screens);
+            graphics.Roots.Add(Path.Combine(local, "D3DSCache"));
+            graphics.Roots.Add(Path.Combine(local, "NVIDIA", "DXCache"));
+            graphics.Roots.Add(Path.Combine(local, "NVIDIA", "GLCache"));
+            graphics.Roots.Add(Path.Combine(local, "AMD", "DxCache"));
+            graphics.Roots.Add(Path.Combine(local, "AMD", "GLCache"));
+            graphics.Roots.Add(Path.Combine(local, "Intel", "ShaderCache"));
+            categories.Add(graphics);
 
             CleanupCategory thumbnails = new CleanupCategory
             {
@@ -372,7 +372,7 @@ namespace LandeTro
             }
         }
 
-        private void BuildRepairs(Panel p)
+        private void BuildCheckup(Panel p)
         {
             Label(p, "Dépannage", 2, 3, 770, 38, 20, fg, true);
             Label(p, "Un bilan du système, de la mémoire et des caches, sans toucher à tes fichiers personnels.", 4, 45, 790, 27, 10, muted, false);

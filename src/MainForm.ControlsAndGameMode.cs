@@ -160,12 +160,12 @@ namespace LandeTro
                 SizeChanged += delegate { MainForm.SetRoundedRegion(this, 14); };
             }
 
-            public void SetReading(double measuredMbps, double maximumMbps, string formattedReadout, string note)
+            public void SetReading(double measured, double maximum, string formattedReadout, string note)
             {
                 // Negative readings are drawn as an empty arc.
-                value = Math.Max(0, measuredMbps);
+                value = Math.Max(0, measured);
                 // A maximum of at least 1 keeps the division in OnPaint from dividing by zero.
-                scaleMaximum = Math.Max(1, maximumMbps);
+                scaleMaximum = Math.Max(1, maximum);
                 hasValue = true;
                 readout = formattedReadout;
                 detail = note;

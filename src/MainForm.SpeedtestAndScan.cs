@@ -105,11 +105,11 @@ namespace LandeTro
                 for (int pass = 1; pass <= 6; pass++)
                 {
                     bool[] passSelection = new bool[selected.Length];
-                    bool passHasManifest = false; string activePassName = "passe";
+                    bool passSelected = false; string activePassName = "passe";
                     // Several categories can share one pass; all of them go into the pass
                     // selection, and the status line shows the pass name of the last selected one.
-                    for (int i = 0; i < selected.Length; i++) if (selected[i] && cleanupCategories[i].Pass == pass) { passSelection[i] = true; passHasManifest = true; activePassName = cleanupCategories[i].PassName; }
-                    if (!passHasManifest) continue;
+                    for (int i = 0; i < selected.Length; i++) if (selected[i] && cleanupCategories[i].Pass == pass) { passSelection[i] = true; passSelected = true; activePassName = cleanupCategories[i].PassName; }
+                    if (!passSelected) continue;
                     cleanState.Text = string.Format("Passe {0}/6 · analyse : {1}…", pass, activePassName);
                     // Pass 6 only queries the Recycle Bin and adds no files; a failure there is
                     // logged and the scan goes on to the totals.

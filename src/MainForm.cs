@@ -244,7 +244,7 @@ namespace LandeTro
             BuildDashboard(pages["Tableau de bord"]);
             BuildPerformance(pages["Performance"]);
             BuildCleaning(pages["Nettoyage"]);
-            BuildRepairs(pages["Dépannage"]);
+            BuildCheckup(pages["Dépannage"]);
             BuildSystemRepairs(pages["Réparations"]);
             BuildDrivers(pages["Pilotes"]);
             BuildSpeedtest(pages["Internet"]);
@@ -403,8 +403,8 @@ namespace LandeTro
             foreach (KeyValuePair<string, Panel> entry in pages) entry.Value.Visible = entry.Key == name;
             foreach (KeyValuePair<string, Button> button in nav)
             {
-                TopNavButton tabs = button.Value as TopNavButton;
-                if (tabs != null) tabs.Active = button.Key == name;
+                TopNavButton navigationButton = button.Value as TopNavButton;
+                if (navigationButton != null) navigationButton.Active = button.Key == name;
                 button.Value.Invalidate();
             }
             if (pageTitle != null) pageTitle.Text = name;
