@@ -137,14 +137,6 @@ namespace LandeTro {
             }
         }
 
-        private async void OnFullCheckupClick(object sender, EventArgs e) {
-            await RunFullCheckup();
-        }
-
-        private async void OnSystemRepairClick(object sender, EventArgs e) {
-            await RunSystemRepair();
-        }
-
         /// <summary>
         /// Runs performance, then cache scan, then the integrity check, in that order. When it
         /// succeeds, the button and progress bar are left for StartSystemIntegrityCheck to restore.
@@ -178,14 +170,6 @@ namespace LandeTro {
                 AppendCheckupLog("Erreur : " + ex.Message);
                 fullCheckupButton.Enabled = true;
             }
-        }
-
-        private async void OnDriverSearchClick(object sender, EventArgs e) {
-            await SearchOnlineDrivers();
-        }
-
-        private async void OnDriverInstallClick(object sender, EventArgs e) {
-            await InstallSelectedDriversAsync();
         }
 
         /// <summary>

@@ -289,21 +289,5 @@ namespace LandeTro
                 if (game != null) game.Dispose();
             }
         }
-
-        /// <summary>
-        /// These async void wrappers let event handlers start the tasks; an exception the task does
-        /// not handle is raised on the UI context.
-        /// </summary>
-        private async void RunCpuRamOptimization() { await OptimizeCpuRam(); }
-
-        private async void RunDiagnostic()
-        {
-            await RunPerformanceDiagnostic();
-        }
-
-        private async void RefreshPerformanceView()
-        {
-            await RefreshLivePerformance();
-        }
     }
 }

@@ -59,26 +59,6 @@ namespace LandeTro
             catch (Exception ex) { driverSearchStatus.Text = "Installation interrompue : " + ex.Message; Log("Installation de pilotes interrompue : " + ex.Message); }
             finally { driverInstallBusy = false; driverSearchButton.Enabled = true; UpdateDriverInstallButton(); }
         }
-        /// <summary>
-        /// Async void handlers are acceptable here because each awaited method catches its own
-        /// exceptions and updates the status text.
-        /// </summary>
-        private async void DefenderRefreshClicked(object sender, EventArgs e)
-        {
-            await RefreshDefenderStatus();
-        }
-        private async void DefenderQuickScanClicked(object sender, EventArgs e)
-        {
-            await RunDefenderAction("Start-MpScan -ScanType QuickScan", "Analyse rapide");
-        }
-        private async void DefenderFullScanClicked(object sender, EventArgs e)
-        {
-            await RunDefenderAction("Start-MpScan -ScanType FullScan", "Analyse complète");
-        }
-        private async void DefenderSignatureUpdateClicked(object sender, EventArgs e)
-        {
-            await RunDefenderAction("Update-MpSignature", "Mise à jour des signatures");
-        }
         private async Task RefreshPerformancePage()
         {
             // The busy flag is set before any await, so re-entry from the UI thread is blocked;

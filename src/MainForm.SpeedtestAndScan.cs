@@ -9,11 +9,6 @@ namespace LandeTro
 {
     internal sealed partial class MainForm : Form
     {
-        private async void StartSpeedtest()
-        {
-            await RunSpeedtest();
-        }
-
         private async Task RunSpeedtest()
         {
             // This guard stops a second run from starting while one is still going; the flag is
@@ -75,16 +70,6 @@ namespace LandeTro
                 Log("Speedtest incomplet : " + ex.GetType().Name + ".");
             }
             finally { networkBusy = false; networkTestButton.Enabled = true; networkTestButton.Text = "RELANCER SPEEDTEST"; }
-        }
-
-        private async void StartScan()
-        {
-            await ScanCaches(false);
-        }
-
-        private async void StartCleanup()
-        {
-            await CleanCaches();
         }
 
         private async Task ScanCaches(bool allCategories = false)
