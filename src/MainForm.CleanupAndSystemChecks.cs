@@ -404,7 +404,7 @@ namespace LandeTro
             fullCheckupButton.Click += async delegate { await RunFullCheckup(); };
             Label(card, "La vérification des fichiers Windows demande une autorisation administrateur. Elle ne répare rien ; le nettoyage reste séparé et soumis à confirmation.", 22, 462, 750, 20, 8.5f, muted, false);
 
-            fullCheckupTimer = new System.Windows.Forms.Timer();
+            fullCheckupTimer = new Timer();
             fullCheckupTimer.Interval = 450;
             fullCheckupTimer.Tick += delegate
             {
@@ -445,7 +445,7 @@ namespace LandeTro
             systemRepairButton.Click += async delegate { await RunSystemRepair(); };
             Label(card, "Une autorisation administrateur sera demandée. Les fichiers personnels ne sont pas ciblés.", 22, 484, 750, 20, 8.5f, muted, false);
 
-            systemRepairTimer = new System.Windows.Forms.Timer();
+            systemRepairTimer = new Timer();
             systemRepairTimer.Interval = 450;
             systemRepairTimer.Tick += delegate
             {

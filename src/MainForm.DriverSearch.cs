@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace LandeTro
@@ -60,7 +61,7 @@ namespace LandeTro
                     {
                         // Each item is released inside the loop so RCWs do not pile up until the
                         // finally block.
-                        if (System.Runtime.InteropServices.Marshal.IsComObject((object)update)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)update);
+                        if (Marshal.IsComObject((object)update)) Marshal.ReleaseComObject((object)update);
                     }
                 }
             }
@@ -68,10 +69,10 @@ namespace LandeTro
             {
                 // Release runs child-first: collection, result, searcher, then the session that
                 // created them.
-                if (updates != null && System.Runtime.InteropServices.Marshal.IsComObject((object)updates)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)updates);
-                if (searchResult != null && System.Runtime.InteropServices.Marshal.IsComObject((object)searchResult)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)searchResult);
-                if (searcher != null && System.Runtime.InteropServices.Marshal.IsComObject((object)searcher)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)searcher);
-                if (System.Runtime.InteropServices.Marshal.IsComObject(session)) System.Runtime.InteropServices.Marshal.ReleaseComObject(session);
+                if (updates != null && Marshal.IsComObject((object)updates)) Marshal.ReleaseComObject((object)updates);
+                if (searchResult != null && Marshal.IsComObject((object)searchResult)) Marshal.ReleaseComObject((object)searchResult);
+                if (searcher != null && Marshal.IsComObject((object)searcher)) Marshal.ReleaseComObject((object)searcher);
+                if (Marshal.IsComObject(session)) Marshal.ReleaseComObject(session);
             }
             return results;
         }

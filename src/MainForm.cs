@@ -517,10 +517,10 @@ namespace LandeTro
             orb.BackColor = Color.FromArgb(11, 33, 47);
             orb.Paint += delegate(object sender, PaintEventArgs e)
             {
-                e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                e.Graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+                e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+                e.Graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
                 e.Graphics.ScaleTransform(orb.Width / 58f, orb.Height / 58f);
-                using (System.Drawing.Drawing2D.GraphicsPath circle = new System.Drawing.Drawing2D.GraphicsPath())
+                using (GraphicsPath circle = new GraphicsPath())
                 using (Pen ringLight = new Pen(Color.FromArgb(190, accent), 2f))
                 using (Pen ringDark = new Pen(Color.FromArgb(70, accent), 2f))
                 {
@@ -543,20 +543,20 @@ namespace LandeTro
             orb.BringToFront();
         }
 
-        void DrawDashboardPictogram(System.Drawing.Graphics g, string page, Color accent)
+        void DrawDashboardPictogram(Graphics g, string page, Color accent)
         {
             using (Pen p = new Pen(accent, 1.8f))
             using (SolidBrush fill = new SolidBrush(Color.FromArgb(170, accent)))
-            using (System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath())
+            using (GraphicsPath path = new GraphicsPath())
             {
-                p.StartCap = System.Drawing.Drawing2D.LineCap.Round;
-                p.EndCap = System.Drawing.Drawing2D.LineCap.Round;
+                p.StartCap = LineCap.Round;
+                p.EndCap = LineCap.Round;
                 // No page built here is named "Booster de jeux", so this branch only draws when
                 // that name is passed in.
                 if (page == "Booster de jeux")
                 {
                     // Manette discrète : vitesse sans pictogramme de flamme ou d'éclair.
-                    using (System.Drawing.Drawing2D.GraphicsPath gamepad = RoundedPath(new Rectangle(16, 23, 27, 14), 6)) g.DrawPath(p, gamepad);
+                    using (GraphicsPath gamepad = RoundedPath(new Rectangle(16, 23, 27, 14), 6)) g.DrawPath(p, gamepad);
                     g.DrawLine(p, 21, 27, 21, 33); g.DrawLine(p, 18, 30, 24, 30);
                     g.FillEllipse(fill, 33, 27, 3.5f, 3.5f); g.FillEllipse(fill, 37, 31, 3.5f, 3.5f);
                 }
@@ -578,7 +578,7 @@ namespace LandeTro
                 }
                 else if (page == "Pilotes")
                 {
-                    using (System.Drawing.Drawing2D.GraphicsPath chip = RoundedPath(new Rectangle(21, 21, 16, 16), 3)) g.DrawPath(p, chip);
+                    using (GraphicsPath chip = RoundedPath(new Rectangle(21, 21, 16, 16), 3)) g.DrawPath(p, chip);
                     for (int i = 0; i < 4; i++) { int c = 23 + i * 4; g.DrawLine(p, c, 17, c, 21); g.DrawLine(p, c, 37, c, 41); g.DrawLine(p, 17, c, 21, c); g.DrawLine(p, 37, c, 41, c); }
                 }
                 else if (page == "Internet")
