@@ -109,7 +109,6 @@ namespace LandeTro
                 if (!process.Start()) throw new InvalidOperationException(Path.GetFileName(executable) + " ne s’est pas lancé.");
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                process.WaitForExit();
                 // Both output and error are read asynchronously; the parameterless WaitForExit
                 // after a redirected read also waits for those streams to reach end of file, so
                 // every line is in the log before the exit code is returned.
