@@ -1090,12 +1090,9 @@ namespace LandeTro
                        )
                 {
 
-                    foreach (ManagementBaseObject item in
+                    foreach (ManagementObject engine in
                              gpuSearch.Get())
                     {
-
-                        ManagementObject engine =
-                            (ManagementObject)item;
 
 
 
@@ -1222,12 +1219,9 @@ namespace LandeTro
                        )
                 {
 
-                    foreach (ManagementBaseObject item in
+                    foreach (ManagementObject disk in
                              diskSearch.Get())
                     {
-
-                        ManagementObject disk =
-                            (ManagementObject)item;
 
 
 
@@ -1357,12 +1351,9 @@ namespace LandeTro
                        ))
                 {
 
-                    foreach (ManagementBaseObject item in
+                    foreach (ManagementObject zone in
                              thermalSearch.Get())
                     {
-
-                        ManagementObject zone =
-                            (ManagementObject)item;
 
 
 
@@ -1679,12 +1670,9 @@ namespace LandeTro
                    )
             {
 
-                foreach (ManagementBaseObject item in
+                foreach (ManagementObject os in
                          searcher.Get())
                 {
-
-                    ManagementObject os =
-                        (ManagementObject)item;
 
 
 
@@ -1815,12 +1803,9 @@ namespace LandeTro
                        ))
                 {
 
-                    foreach (ManagementBaseObject item in
+                    foreach (ManagementObject engine in
                              gpuSearch.Get())
                     {
-
-                        ManagementObject engine =
-                            (ManagementObject)item;
 
 
 
